@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using AppKit;
+using Connect.Bll;
+using Connect.Dal.Mac;
+using Foundation;
+using NLog;
+
+namespace Connect.App.Mac
+{
+	[Register("AppDelegate")]
+	public class AppDelegate : NSApplicationDelegate
+	{
+		private static Logger _log = LogManager.GetCurrentClassLogger().WithProperty("unit", "App");
+
+		public MacPlatformProvider PlatformProvider { get; private set; }
+
+		public override void DidFinishLaunching(NSNotification notification)
+		{
+			CustomJsonSettings.InitJsonSettings();
+			foreach (StaticEnums.PrivateFolders folder in Enum.GetValues(typeof(StaticEnums.PrivateFolders)))
+			{
+				Directory.CreateDirectory(FileContainer.userFolderPath(folder));
+			}
+			MonoSQLiteDB.Create(Path.Combine(FileContainer.userFolderPath(), "obvoDexConnect.sqlite"));
+			Settings.Load();
+			PlatformProvider = new MacPlatformProvider();
+			FolderMonitor.PlatformProvider = PlatformProvider;
+			FolderMonitor.AddWatchers(Settings.Root.Plugins);
+			PlatformProvider.startSyncMonitor();
+			new SplashWindowController().Show();
+		}
+
+		public override void OpenUrls(NSApplication application, NSUrl[] urls)
+		{
+			foreach (var url in urls)
+			{
+				var argument = url.AbsoluteString;
+				_log.Info("Handling URL {0}", argument);
+				if (argument.Equals(Statics.PROTOCOL_TEST_STRING, StringComparison.InvariantCultureIgnoreCase))
+				{
+					continue;
+				}
+				if (argument.StartsWith("zplprint:", StringComparison.InvariantCultureIgnoreCase))
+				{
+					new ZPLHelper(PlatformProvider).handlePrint(argument);
+				}
+				else
+				{
+					FileContainer.LoadMetaFile(argument, PlatformProvider);
+				}
+			}
+		}
+	}
+}
