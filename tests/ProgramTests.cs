@@ -8,8 +8,7 @@ namespace Connect.Tests
 	/// <summary>The program itself, started as README says.</summary>
 	public class ProgramTests
 	{
-		[Fact]
-		public void SplashWindowShowsAtStartAndClosesFiveSecondsLater()
+		private static Process Start()
 		{
 			var start = new ProcessStartInfo("mono", "Connect.App.Mac.exe obvodex:protocoltest")
 			{
@@ -19,7 +18,13 @@ namespace Connect.Tests
 				WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
 			};
 			start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Host.Root, Guid.NewGuid().ToString("N"));
-			using (var program = Process.Start(start))
+			return Process.Start(start);
+		}
+
+		[Fact]
+		public void SplashWindowShowsAtStartAndClosesFiveSecondsLater()
+		{
+			using (var program = Start())
 			{
 				try
 				{
@@ -32,6 +37,20 @@ namespace Connect.Tests
 				{
 					program.Kill();
 				}
+			}
+		}
+
+		[Fact]
+		public void QuitFromTheStatusMenuEndsTheProgram()
+		{
+			using (var program = Start())
+			{
+				program.StandardInput.WriteLine("Quit");
+				var exited = program.WaitForExit(10000);
+				if (!exited)
+					program.Kill();
+				Assert.True(exited);
+				Assert.Equal(0, program.ExitCode);
 			}
 		}
 	}

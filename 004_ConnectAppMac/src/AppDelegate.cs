@@ -14,6 +14,8 @@ namespace Connect.App.Mac
 		private static Logger _log = LogManager.GetCurrentClassLogger().WithProperty("unit", "App");
 
 		public MacPlatformProvider PlatformProvider { get; private set; }
+		public NSStatusItem StatusItem { get; private set; }
+		public AddOnsWindowController AddOnsWindow { get; private set; }
 
 		public override void DidFinishLaunching(NSNotification notification)
 		{
@@ -28,7 +30,19 @@ namespace Connect.App.Mac
 			FolderMonitor.PlatformProvider = PlatformProvider;
 			FolderMonitor.AddWatchers(Settings.Root.Plugins);
 			PlatformProvider.startSyncMonitor();
+			StatusItem = NSStatusBar.SystemStatusBar.CreateStatusItem(NSStatusItemLength.Variable);
+			StatusItem.Title = Statics.PRODNAME;
+			StatusItem.Menu = new NSMenu();
+			StatusItem.Menu.AddItem(new NSMenuItem("Add-ons…", (sender, e) => showAddOns()));
+			StatusItem.Menu.AddItem(new NSMenuItem("Quit", (sender, e) => NSApplication.SharedApplication.Terminate(this)));
 			new SplashWindowController().Show();
+		}
+
+		private void showAddOns()
+		{
+			AddOnsWindow = AddOnsWindow ?? new AddOnsWindowController();
+			AddOnsWindow.TableView.ReloadData();
+			AddOnsWindow.ShowWindow(this);
 		}
 
 		public override void OpenUrls(NSApplication application, NSUrl[] urls)

@@ -52,9 +52,12 @@ namespace AppKit
 					app.InvokeOnMainThread(() => app.Delegate.OpenUrls(app, new[] { new NSUrl(line) }));
 					continue;
 				}
-				var item = NSStatusBar.SystemStatusBar.Items.SelectMany(statusItem => statusItem.Menu.Items).FirstOrDefault(menuItem => menuItem.Title == line);
-				if (item != null)
-					app.InvokeOnMainThread(() => item.Activate());
+				foreach (var menu in NSStatusBar.SystemStatusBar.Items.Select(statusItem => statusItem.Menu).Where(menu => menu != null))
+				{
+					var index = Array.FindIndex(menu.Items, menuItem => menuItem.Title == line);
+					if (index >= 0)
+						app.InvokeOnMainThread(() => menu.PerformActionForItem(index));
+				}
 			}
 			Thread.Sleep(Timeout.Infinite);
 		}
@@ -259,6 +262,12 @@ namespace AppKit
 		}
 	}
 
+	public enum NSModalResponse
+	{
+		Cancel = 0,
+		OK = 1
+	}
+
 	/// <summary>RunModal reads the chosen path as one line of standard input; an empty line cancels.</summary>
 	public class NSOpenPanel : NSObject
 	{
@@ -274,9 +283,9 @@ namespace AppKit
 			Console.WriteLine("[window] NSOpenPanel shown");
 			var path = Console.In.ReadLine();
 			if (string.IsNullOrWhiteSpace(path))
-				return 0;
+				return (int)NSModalResponse.Cancel;
 			Url = NSUrl.FromFilename(path.Trim());
-			return 1;
+			return (int)NSModalResponse.OK;
 		}
 	}
 
@@ -302,7 +311,7 @@ namespace AppKit
 		public event EventHandler Activated;
 		public string Title { get; set; }
 
-		internal void Activate() { Activated?.Invoke(this, EventArgs.Empty); }
+		internal void OnActivated() { Activated?.Invoke(this, EventArgs.Empty); }
 	}
 
 	public class NSMenu : NSObject
@@ -312,6 +321,7 @@ namespace AppKit
 		public NSMenuItem[] Items { get { return items.ToArray(); } }
 
 		public void AddItem(NSMenuItem newItem) { items.Add(newItem); }
+		public void PerformActionForItem(nint index) { items[(int)index].OnActivated(); }
 	}
 
 	public enum NSStatusItemLength
@@ -322,7 +332,7 @@ namespace AppKit
 	public class NSStatusItem : NSObject
 	{
 		public string Title { get; set; }
-		public NSMenu Menu { get; set; } = new NSMenu();
+		public NSMenu Menu { get; set; }
 	}
 
 	public class NSStatusBar : NSObject
