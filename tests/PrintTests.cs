@@ -37,6 +37,14 @@ namespace Connect.Tests
 		}
 
 		[Fact]
+		public void DialogAsksForThePrinter()
+		{
+			var mark = Host.Output.Mark;
+			Assert.Equal(Printed, Print(Labels + ",\"printMode\":\"dialog\",\"searchPrinter\":\"NoSuchPrinter\"}"));
+			Assert.Contains("[alert] Print: Choose the printer for the labels.", Host.Output.Since(mark));
+		}
+
+		[Fact]
 		public void LabelsAreFetchedFromAUrl()
 		{
 			File.WriteAllText(Path.Combine(Host.ServerFolder, "labels.json"), Labels + "}");

@@ -80,17 +80,12 @@ namespace AppKit
 
 	public class NSView : NSResponder
 	{
-		private readonly List<NSView> subviews = new List<NSView>();
-
 		public NSView() { }
 		public NSView(CGRect frameRect) { }
 
 		public NSWindow Window { get; internal set; }
-		public NSView[] Subviews { get { return subviews.ToArray(); } }
-
 		public void AddSubview(NSView view)
 		{
-			subviews.Add(view);
 			view.Window = Window;
 		}
 	}
@@ -242,8 +237,7 @@ namespace AppKit
 
 	public enum NSAlertButtonReturn
 	{
-		First = 1000,
-		Second = 1001
+		First = 1000
 	}
 
 	/// <summary>RunModal shows the alert as one line and returns the first button.</summary>

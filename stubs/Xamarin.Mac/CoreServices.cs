@@ -22,8 +22,7 @@ namespace CoreGraphics
 {
 	public struct CGRect
 	{
-		public CGRect(double x, double y, double width, double height) { X = x; Y = y; Width = width; Height = height; }
-		public double X, Y, Width, Height;
+		public CGRect(double x, double y, double width, double height) { }
 	}
 }
 
@@ -40,14 +39,12 @@ namespace CoreServices
 	[Flags]
 	public enum FSEventStreamCreateFlags : uint
 	{
-		None = 0,
 		FileEvents = 0x10
 	}
 
 	[Flags]
 	public enum FSEventStreamEventFlags : uint
 	{
-		None = 0,
 		ItemCreated = 0x100,
 		ItemRenamed = 0x800,
 		ItemModified = 0x1000,
