@@ -4,15 +4,12 @@ using AppKit;
 using Connect.Bll;
 using Connect.Dal.Mac;
 using Foundation;
-using NLog;
 
 namespace Connect.App.Mac
 {
 	[Register("AppDelegate")]
 	public class AppDelegate : NSApplicationDelegate
 	{
-		private static Logger _log = LogManager.GetCurrentClassLogger().WithProperty("unit", "App");
-
 		public MacPlatformProvider PlatformProvider { get; private set; }
 		public NSStatusItem StatusItem { get; private set; }
 		public AddOnsWindowController AddOnsWindow { get; private set; }
@@ -50,7 +47,6 @@ namespace Connect.App.Mac
 			foreach (var url in urls)
 			{
 				var argument = url.AbsoluteString;
-				_log.Info("Handling URL {0}", argument);
 				if (argument.Equals(Statics.PROTOCOL_TEST_STRING, StringComparison.InvariantCultureIgnoreCase))
 				{
 					continue;
