@@ -26,7 +26,8 @@ namespace Connect.App.Mac
 		private NSWindow progressWindow;
 		private NSProgressIndicator progressIndicator;
 		private Timer syncTimer;
-		private readonly object syncLock = new object();
+		// One sync pass at a time
+		private static readonly object syncLock = new object();
 
 		public void CreateProgressForm(string text, string message = null)
 		{
