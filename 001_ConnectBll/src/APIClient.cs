@@ -37,10 +37,7 @@ namespace Connect.Bll
 		{
 			try
 			{
-				using (var client = new HttpClient())
-				{
-					(await _send(client, HttpMethod.Post, metaFile.apiURL, metaFile.accessToken, new StringContent(metaFile.localStorageRequest ?? string.Empty), CancellationToken.None)).Dispose();
-				}
+				await _send(HttpMethod.Post, metaFile.apiURL, metaFile.accessToken, new StringContent(metaFile.localStorageRequest ?? string.Empty));
 				return true;
 			}
 			catch (Exception ex)
@@ -52,22 +49,18 @@ namespace Connect.Bll
 
 		public async Task uploadPluginFile(PluginItem item, string fileName, DateTime lastModified, Stream stream)
 		{
-			using (var client = new HttpClient())
 			using (var content = new MultipartFormDataContent())
 			{
 				content.Add(new StreamContent(stream), "file", fileName);
 				content.Add(new StringContent(lastModified.ToUniversalTime().ToString("o")), "lastModified");
-				(await _send(client, HttpMethod.Post, item.Endpoint, item.ApiToken, content, CancellationToken.None)).Dispose();
+				await _send(HttpMethod.Post, item.Endpoint, item.ApiToken, content);
 			}
 		}
 
 		public async Task uploadFile(MetaFileObject metaFile)
 		{
 			var url = metaFile.storageType == MetaFileObject.StorageType.cloud ? metaFile.apiURL : metaFile.localStorageURL;
-			using (var client = new HttpClient())
-			{
-				(await _send(client, HttpMethod.Put, url, metaFile.uploadToken, new ByteArrayContent(File.ReadAllBytes(metaFile.getLocalFileLocation())), CancellationToken.None)).Dispose();
-			}
+			await _send(HttpMethod.Put, url, metaFile.uploadToken, new ByteArrayContent(File.ReadAllBytes(metaFile.getLocalFileLocation())));
 		}
 
 		private async Task<bool> _download(MetaFileObject metaFile, string url)
@@ -90,6 +83,15 @@ namespace Connect.Bll
 			{
 				platformProvider.closeProgressForm();
 				client.Dispose();
+			}
+		}
+
+		/// <summary>A request without progress, whose answer is only its status.</summary>
+		private static async Task _send(HttpMethod method, string url, string token, HttpContent content)
+		{
+			using (var client = new HttpClient())
+			{
+				(await _send(client, method, url, token, content, CancellationToken.None)).Dispose();
 			}
 		}
 

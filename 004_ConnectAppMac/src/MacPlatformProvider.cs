@@ -25,6 +25,7 @@ namespace Connect.App.Mac
 		private CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 		private NSWindow progressWindow;
 		private NSProgressIndicator progressIndicator;
+		// Held, so that the sync monitor's timer isn't collected
 		private Timer syncTimer;
 		// One sync pass at a time
 		private static readonly object syncLock = new object();

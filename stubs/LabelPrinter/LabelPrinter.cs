@@ -10,8 +10,6 @@ namespace LabelPrinter
 {
 	public class LabelPrinter
 	{
-		private readonly TcpListener listener;
-
 		public static void Main(string[] args)
 		{
 			new LabelPrinter(int.Parse(args[0]), args[1]);
@@ -22,34 +20,22 @@ namespace LabelPrinter
 		public LabelPrinter(int port, string folder)
 		{
 			Directory.CreateDirectory(folder);
-			listener = new TcpListener(IPAddress.Loopback, port);
+			var listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
 			new Thread(() =>
 			{
-				try
+				while (true)
 				{
-					while (true)
+					using (var client = listener.AcceptTcpClient())
 					{
-						using (var client = listener.AcceptTcpClient())
-						{
-							var job = Path.Combine(folder, "job-" + (Directory.GetFiles(folder).Length + 1) + ".zpl");
-							using (var file = File.Create(job + ".part"))
-								client.GetStream().CopyTo(file);
-							File.Move(job + ".part", job);
-							Console.WriteLine("[printer] {0}", job);
-						}
+						var job = Path.Combine(folder, "job-" + (Directory.GetFiles(folder).Length + 1) + ".zpl");
+						using (var file = File.Create(job + ".part"))
+							client.GetStream().CopyTo(file);
+						File.Move(job + ".part", job);
+						Console.WriteLine("[printer] {0}", job);
 					}
 				}
-				catch (SocketException)
-				{
-					// stopped
-				}
 			}) { IsBackground = true }.Start();
-		}
-
-		public void Stop()
-		{
-			listener.Stop();
 		}
 	}
 }

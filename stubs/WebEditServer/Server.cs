@@ -48,23 +48,12 @@ namespace WebEditServer
 			listener.Start();
 			new Thread(() =>
 			{
-				while (listener.IsListening)
+				while (true)
 				{
-					try
-					{
-						var context = listener.GetContext();
-						Task.Run(() => handle(context));
-					}
-					catch (HttpListenerException)
-					{
-					}
+					var context = listener.GetContext();
+					Task.Run(() => handle(context));
 				}
 			}) { IsBackground = true }.Start();
-		}
-
-		public void Stop()
-		{
-			listener.Close();
 		}
 
 		private void handle(HttpListenerContext context)
