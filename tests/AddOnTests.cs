@@ -45,6 +45,12 @@ namespace Connect.Tests
 			Assert.Equal("notes", File.ReadAllText(uploaded));
 			Assert.Equal(File.GetLastWriteTimeUtc(Path.Combine(folder, "notes.txt")), File.GetLastWriteTimeUtc(uploaded), TimeSpan.FromMilliseconds(1));
 			Assert.False(File.Exists(Path.Combine(Host.ServerFolder, "plugins", "7", "big.bin")));
+
+			Thread.Sleep(1000);
+			mark = Host.Output.Mark;
+			File.WriteAllText(Path.Combine(folder, "big.bin"), "small now");
+			Host.Output.WaitFor("[server] POST /plugins/7 200", mark);
+			Assert.Equal("small now", File.ReadAllText(Path.Combine(Host.ServerFolder, "plugins", "7", "big.bin")));
 		}
 
 		[Fact]

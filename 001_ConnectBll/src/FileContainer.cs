@@ -49,10 +49,10 @@ namespace Connect.Bll
                 newboy.show();
                 return;
 			}
-			newboy.startDownload();
 			if (newboy.isValid) {
 				fileContainers.Add(newboy);
 			}
+			newboy.startDownload();
 		}
 
 		public static FileContainer getFileContainer(string accessToken)

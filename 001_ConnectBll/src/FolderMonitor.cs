@@ -98,7 +98,7 @@ namespace Connect.Bll
 						if (finfo.Length > Settings.Root.MaxFileSize * 1024L * 1024L)
 						{
 							// If the file is definitely too big, don't even bother trying to upload it
-							return;
+							break;
 						}
 
 						using (var stream = File.Open(e.FullName, FileMode.Open, FileAccess.Read, FileShare.None))

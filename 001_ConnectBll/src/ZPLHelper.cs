@@ -82,8 +82,10 @@ namespace Connect.Bll
         private void loadZPLFromURL(String url)
         {
             _log.Debug("ZPL Print; Loading :" + url);
-            WebClient wc = new WebClient();
-            String resString = new StreamReader(wc.OpenRead(url)).ReadToEnd();
+            String resString;
+            using (WebClient wc = new WebClient())
+            using (StreamReader reader = new StreamReader(wc.OpenRead(url)))
+                resString = reader.ReadToEnd();
             _log.Debug("ZPL Print; Received :" + resString);
             parseZPLInput(HttpUtility.UrlDecode(resString, Encoding.UTF8));
         }

@@ -40,7 +40,10 @@ namespace Connect.Dal
         {
             // The check reads the SQLite catalog, so table creation only works on an engine that
             // has sqlite_master.
-            if (!get("SELECT name FROM sqlite_master WHERE type='table' AND name='files';").HasRows)
+            bool hasTable;
+            using (var catalog = get("SELECT name FROM sqlite_master WHERE type='table' AND name='files';"))
+                hasTable = catalog.HasRows;
+            if (!hasTable)
             {
                 _log.Warn("Database: creating table 'files'");
                 execute(@"CREATE TABLE files (

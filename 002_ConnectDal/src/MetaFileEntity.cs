@@ -13,7 +13,7 @@ namespace Connect.Dal
 
             // Null column values become empty strings through ToString; the size column is never
             // read.
-            var dataReader = Database.Get("SELECT * FROM files;");
+            using (var dataReader = Database.Get("SELECT * FROM files;"))
             while (dataReader.Read())
             {
                 var file = dataReader["filePath"].ToString();
@@ -32,7 +32,7 @@ namespace Connect.Dal
         {
             var list = new List<string>();
 
-            var dataReader = Database.Get("SELECT filePath FROM files;");
+            using (var dataReader = Database.Get("SELECT filePath FROM files;"))
             while (dataReader.Read())
             {
                 var file = dataReader["filePath"].ToString();
@@ -75,10 +75,10 @@ namespace Connect.Dal
 
         public static bool Exists(string filePath)
         {
-            // HasRows is true when at least one matching row exists; the reader is returned
-            // undisposed to no one.
-            return Database.Get("SELECT filePath FROM files WHERE filePath = @file;",
-                    "file", filePath).HasRows;
+            // HasRows is true when at least one matching row exists.
+            using (var dataReader = Database.Get("SELECT filePath FROM files WHERE filePath = @file;",
+                    "file", filePath))
+            return dataReader.HasRows;
         }
     }
 }

@@ -45,24 +45,27 @@ namespace Connect.Dal.Mac {
 		}
 
 		public override DbDataReader get(string sql, params Object[] strings) {
-			SqliteCommand command = new SqliteCommand(sql, db);
-			ArrayList parameters = getParameterList(strings);
-			// The list is never null, so an empty argument list just adds no parameters.
-			if (parameters != null) {
-				command.Parameters.AddRange(parameters.ToArray());
+			// Disposing the command while its reader is open leaves the command to the reader's Close.
+			using (SqliteCommand command = new SqliteCommand(sql, db)) {
+				ArrayList parameters = getParameterList(strings);
+				// The list is never null, so an empty argument list just adds no parameters.
+				if (parameters != null) {
+					command.Parameters.AddRange(parameters.ToArray());
+				}
+				// The reader holds the shared connection; the caller must close it.
+				return command.ExecuteReader();
 			}
-			// The reader holds the shared connection; the caller must close it.
-			return command.ExecuteReader();
 		}
 
 		public override void execute(string sql, params Object[] strings) {
 			ArrayList parameters = getParameterList(strings);
 			_log.Debug("Database: executing SQL command: {0}; Parameters: {1}", sql, parameters);
-			SqliteCommand command = new SqliteCommand(sql, db);
-			if (parameters != null) {
-				command.Parameters.AddRange(parameters.ToArray());
+			using (SqliteCommand command = new SqliteCommand(sql, db)) {
+				if (parameters != null) {
+					command.Parameters.AddRange(parameters.ToArray());
+				}
+				command.ExecuteNonQuery();
 			}
-			command.ExecuteNonQuery();
 		}
 
 		private ArrayList getParameterList(params Object[] strings) {
