@@ -1,7 +1,7 @@
 using Connect.Dal;
 using Newtonsoft.Json;
 using NLog;
-using Security.Cryptography;
+using System.Security.Cryptography;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -64,7 +64,7 @@ namespace Connect.Bll
 
 		private string _getFileSpecificHashBasedOnNameAndLocation() {
 			byte[] s = Encoding.UTF8.GetBytes(accessToken);
-			var sha256Hash = new SHA256Hash();
+			var sha256Hash = new SHA256Managed();
 			return BitConverter.ToString(sha256Hash.ComputeHash(s)).Replace("-", "");
 		}
 
@@ -81,7 +81,7 @@ namespace Connect.Bll
 
 				using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 4096 * 10))
 				{
-					var sha256Hash = new SHA256Hash();
+					var sha256Hash = new SHA256Managed();
 					hash = sha256Hash.ComputeHash(stream);
 				}
 
