@@ -33,26 +33,26 @@ namespace Connect.Bll
 
 		public static void LoadMetaFile(string argument, IPlatformProvider userInterfaceProvider)
 		{
-			FileContainer newboy = new FileContainer(userInterfaceProvider);
-			newboy.loadMetaFile(argument);
+			FileContainer container = new FileContainer(userInterfaceProvider);
+			container.loadMetaFile(argument);
 			bool exists = false;
 			// check if equal request was existing already (e.g. application might execute command earlier than invoked with mouse click)
 			foreach (FileContainer f in fileContainers) {
-				if (f.metaFile.fileName == newboy.metaFile.fileName && f.metaFile.lastChecksum == newboy.metaFile.lastChecksum) {
+				if (f.metaFile.fileName == container.metaFile.fileName && f.metaFile.lastChecksum == container.metaFile.lastChecksum) {
 					exists = true;
-					newboy = f;
+					container = f;
 					break;
 				}
 			}
 			if (exists) {
-                _log.Debug("Cancelled opening file: already opened " + newboy.metaFile.fileName);
-                newboy.show();
+                _log.Debug("Cancelled opening file: already opened " + container.metaFile.fileName);
+                container.show();
                 return;
 			}
-			if (newboy.isValid) {
-				fileContainers.Add(newboy);
+			if (container.isValid) {
+				fileContainers.Add(container);
 			}
-			newboy.startDownload();
+			container.startDownload();
 		}
 
 		public static FileContainer getFileContainer(string accessToken)

@@ -59,10 +59,10 @@ namespace Connect.Bll
 
 		public string getLocalFileLocation(StaticEnums.PrivateFolders privateFolder = StaticEnums.PrivateFolders.fileEdits, string fileAddition = "") {
 			var folder = FileContainer.userFolderPath(privateFolder);
-			return folder + "/" + fileAddition + (privateFolder == StaticEnums.PrivateFolders.backupEdits ? lastChecksum : _getFileSpecificHashBasedOnNameAndLocation()) + "_" + fileName;
+			return folder + "/" + fileAddition + (privateFolder == StaticEnums.PrivateFolders.backupEdits ? lastChecksum : _getFileSpecificHashBasedOnAccessToken()) + "_" + fileName;
 		}
 
-		private string _getFileSpecificHashBasedOnNameAndLocation() {
+		private string _getFileSpecificHashBasedOnAccessToken() {
 			byte[] s = Encoding.UTF8.GetBytes(accessToken);
 			var sha256Hash = new SHA256Managed();
 			return BitConverter.ToString(sha256Hash.ComputeHash(s)).Replace("-", "");
