@@ -15,13 +15,12 @@ namespace Connect.Bll
 
 		public static FileExplorerConfigObject ReadConfigJson(string str)
 		{
-			FileExplorerConfigObject metaFile = null;
-			metaFile = JsonConvert.DeserializeObject(str, typeof(FileExplorerConfigObject)) as FileExplorerConfigObject;
-			if (string.IsNullOrEmpty(metaFile.method))
+			FileExplorerConfigObject configObject = JsonConvert.DeserializeObject(str, typeof(FileExplorerConfigObject)) as FileExplorerConfigObject;
+			if (string.IsNullOrEmpty(configObject.method))
 			{
-				metaFile.method = "POST";
+				configObject.method = "POST";
 			}
-			return metaFile;
+			return configObject;
 		}
 
 		public enum RequestType

@@ -26,7 +26,7 @@ namespace Connect.Bll
             public DataEntry(String key, object[] array)
             {
                 this.key = key;
-                this.values = new List<string>(Array.ConvertAll<object, string>(array, x => x.ToString())); ;
+                this.values = new List<string>(Array.ConvertAll<object, string>(array, x => x.ToString()));
             }
         }
 
